@@ -77,9 +77,11 @@ namespace PacketTranslator
             {
                 if (tracing) Trace.Tracing.Default.LogString(Gurock.SmartInspect.Level.Verbose, "PacketTranslator::Actions:Action found", name);
               
-                // The subkey is opened writable because Action writes its values back; it is not
-                // closed here.
-                Action action = new Action(actions.OpenSubKey(name, true));
+                // The subkey is opened writable because Action writes its values back, and closed
+                // once it is read.
+                Action action;
+                using (RegistryKey key = actions.OpenSubKey(name, true))
+                    action = new Action(key);
 
                 if (tracing) Trace.Tracing.Default.LogObject(Gurock.SmartInspect.Level.Message, "PacketTranslator::Actions:Action", action);
 

@@ -56,7 +56,8 @@ namespace PacketTranslator
     public class Filters : List<Filter>
     {
         /// <summary>
-        /// As with Actions, each subkey is opened writable so Filter can write its defaults back.
+        /// As with Actions, each subkey is opened writable so Filter can write its defaults back, and
+        /// closed once it is read.
         /// </summary>
         public Filters(RegistryKey filters, bool tracing = true)
         {       
@@ -66,7 +67,9 @@ namespace PacketTranslator
             {
                 if (tracing) Trace.Tracing.Default.LogString(Gurock.SmartInspect.Level.Verbose, "PacketTranslator::Filters:Filter found", name);
               
-                Filter filter = new Filter(filters.OpenSubKey(name, true));
+                Filter filter;
+                using (RegistryKey key = filters.OpenSubKey(name, true))
+                    filter = new Filter(key);
 
                 if (tracing) Trace.Tracing.Default.LogObject(Gurock.SmartInspect.Level.Message, "PacketTranslator::Filters:Filter", filter);
 

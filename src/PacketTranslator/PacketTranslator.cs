@@ -130,6 +130,7 @@ namespace PacketTranslator
                         if (DefaultInterface == string.Empty)
                             DefaultInterface = interfaceName;
                     }
+                    interfaces.Close();
                 }
                 Ndisapi.CloseFilterDriver(m_hAdapter);
 
@@ -142,6 +143,7 @@ namespace PacketTranslator
                     // The initial load passes true for both flags; the periodic reload passes
                     // false for both.
                     var translator = new Translator(homeKey, DefaultInterface, true, true);
+                    homeKey.Close();
 
                     // A background thread, so it does not keep the process alive.
                     var thread = new Thread(() => RegistryReaderWriter(DefaultInterface)) { IsBackground = true };
@@ -178,8 +180,8 @@ namespace PacketTranslator
                     try
                     {
                         // Opened writable; while the key is missing, each pass is skipped until it
-                        // appears.
-                        RegistryKey homeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Packet Translator", true);
+                        // appears. The key is closed even when the pass fails.
+                        using (RegistryKey homeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Packet Translator", true))
                         if (homeKey != null)
                         {
                             var translator = new Translator(homeKey, DefaultInterface, false, false);

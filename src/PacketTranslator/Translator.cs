@@ -30,8 +30,10 @@ namespace PacketTranslator
             Interface = (string)homeKey.GetValue("Interface", DefaultInterface);
             homeKey.SetValue("Interface", Interface, RegistryValueKind.String);
 
-            Filters = new Filters(homeKey.CreateSubKey("Filters"), tracing);
-            Actions = new Actions(homeKey.CreateSubKey("Actions"), tracing);
+            using (RegistryKey filters = homeKey.CreateSubKey("Filters"))
+                Filters = new Filters(filters, tracing);
+            using (RegistryKey actions = homeKey.CreateSubKey("Actions"))
+                Actions = new Actions(actions, tracing);
 
             Current = this;
 

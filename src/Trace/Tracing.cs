@@ -68,11 +68,11 @@ namespace Trace
                 {
                     // CreateSubKey opens or creates the key as writable. The fallbacks are only
                     // used if it returns null, and the last one is read-only, so the SetValue
-                    // calls would throw there and be logged below.
-                    RegistryKey tracingKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\valdaNo\Packet Translator\Tracing") ??
+                    // calls would throw there and be logged below. The key is closed at the end of
+                    // each pass.
+                    using (RegistryKey tracingKey = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\valdaNo\Packet Translator\Tracing") ??
                                      Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Packet Translator\Tracing", true) ??
-                                     Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services\Tracing");
-
+                                     Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Reporting Services\Tracing"))
                     if (tracingKey != null)
                     {
                         // Defaults to Traces under the startup folder; if the folder still does
