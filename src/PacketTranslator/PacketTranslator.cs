@@ -193,11 +193,6 @@ namespace PacketTranslator
                     {
                         Tracing.Default.LogException("PacketTranslator::RegistryReaderWriter", e);
                     }
-                    finally
-                    {
-                        Tracing.Default.LeaveThread(Gurock.SmartInspect.Level.Message,
-                            "PacketTranslator::RegistryReaderWriter");
-                    }
 
                     // The 5000 ms is counted from the end of a pass, so the interval between
                     // passes is 5 seconds plus the time a pass takes.
