@@ -83,11 +83,13 @@ namespace PacketTranslator
             Tracing.Default.EnterThread(Gurock.SmartInspect.Level.Message,
                 "PacketTranslator::SystemInit");
 
+            IntPtr m_hAdapter = IntPtr.Zero;
+
             try
             {
                 Tracing.Default.LogMessage("PacketTranslator::SystemInit:Opening filter driver");
 
-                IntPtr m_hAdapter = Ndisapi.OpenFilterDriver("NDISRD");
+                m_hAdapter = Ndisapi.OpenFilterDriver("NDISRD");
 
                 // Checked before the registry is touched, so if the driver is not loaded the
                 // previous Interfaces key stays as it was.
@@ -133,6 +135,7 @@ namespace PacketTranslator
                     interfaces.Close();
                 }
                 Ndisapi.CloseFilterDriver(m_hAdapter);
+                m_hAdapter = IntPtr.Zero;
 
                 Tracing.Default.LogDebug("PacketTranslator::SystemInit:Reading filters and actions from registry");
 
@@ -156,6 +159,10 @@ namespace PacketTranslator
             }
             finally
             {
+                // The driver is closed above once the adapters are listed, or here after a failure.
+                if (m_hAdapter != IntPtr.Zero)
+                    Ndisapi.CloseFilterDriver(m_hAdapter);
+
                 Tracing.Default.LeaveThread(Gurock.SmartInspect.Level.Message,
                     "PacketTranslator::SystemInit");
             }

@@ -49,7 +49,10 @@ namespace PacketTranslator
             IntPtr driver = Ndisapi.OpenFilterDriver("NDISRD");
 
             if (!Ndisapi.IsDriverLoaded(driver))
+            {
+                Ndisapi.CloseFilterDriver(driver);
                 throw new ApplicationException("Error loading filter driver");
+            }
 
             var adapters = new TCP_AdapterList();
             Ndisapi.GetTcpipBoundAdaptersInfo(driver, ref adapters);
@@ -61,7 +64,10 @@ namespace PacketTranslator
                     adapter = adapters.m_nAdapterHandle[i];
 
             if (adapter == IntPtr.Zero)
+            {
+                Ndisapi.CloseFilterDriver(driver);
                 throw new ApplicationException("Interface not found: " + Interface);
+            }
 
             var mode = new ADAPTER_MODE
             {
