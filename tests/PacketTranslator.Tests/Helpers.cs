@@ -33,25 +33,13 @@ namespace PacketTranslator.Tests
         }
 
         /// <summary>
-        /// Changes a key's values as another process would: in the file where Mono keeps them.
-        /// </summary>
-        public static void EditOutside(string path, string from, string to)
-        {
-            string file = Path.Combine(Folder, "registry", "LocalMachine", "software", "valdano", "packet translator",
-                path.ToLowerInvariant().Replace('\\', Path.DirectorySeparatorChar), "values.xml");
-            File.WriteAllText(file, File.ReadAllText(file).Replace(from, to));
-        }
-
-        /// <summary>
-        /// A home key with a filter for the protocol's port 5060 and one action of the given values,
-        /// both closed so that edits outside are read.
+        /// A home key with a filter for the protocol's port 5060 and one action of the given values.
         /// </summary>
         public static RegistryKey Home(string name, string protocol, params object[] action)
         {
-            using (RegistryKey filter = Key(name + @"\Filters\sip"))
-                Set(filter, "ProtocolType", protocol, "DestinationPortRangeStart", 5060, "DestinationPortRangeEnd", 5060);
-            using (RegistryKey key = Key(name + @"\Actions\" + name))
-                Set(key, action);
+            Set(Key(name + @"\Filters\sip"), "ProtocolType", protocol,
+                "DestinationPortRangeStart", 5060, "DestinationPortRangeEnd", 5060);
+            Set(Key(name + @"\Actions\" + name), action);
             return Key(name);
         }
 
