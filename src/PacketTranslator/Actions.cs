@@ -71,9 +71,9 @@ namespace PacketTranslator
         /// </summary>
         public Actions(RegistryKey actions, bool tracing = true)
         {       
-            string[] filterNames = actions.GetSubKeyNames();
+            string[] actionNames = actions.GetSubKeyNames();
 
-            foreach (string name in filterNames)
+            foreach (string name in actionNames)
             {
                 if (tracing) Trace.Tracing.Default.LogString(Gurock.SmartInspect.Level.Verbose, "PacketTranslator::Actions:Action found", name);
               
