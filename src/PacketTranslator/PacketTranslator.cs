@@ -83,17 +83,17 @@ namespace PacketTranslator
             Tracing.Default.EnterThread(Gurock.SmartInspect.Level.Message,
                 "PacketTranslator::SystemInit");
 
-            IntPtr m_hAdapter = IntPtr.Zero;
+            IntPtr driver = IntPtr.Zero;
 
             try
             {
                 Tracing.Default.LogMessage("PacketTranslator::SystemInit:Opening filter driver");
 
-                m_hAdapter = Ndisapi.OpenFilterDriver("NDISRD");
+                driver = Ndisapi.OpenFilterDriver("NDISRD");
 
                 // Checked before the registry is touched, so if the driver is not loaded the
                 // previous Interfaces key stays as it was.
-                if (!Ndisapi.IsDriverLoaded(m_hAdapter))
+                if (!Ndisapi.IsDriverLoaded(driver))
                     throw new ApplicationException("Error loading filter driver");
 
                 Tracing.Default.LogMessage("PacketTranslator::SystemInit:Filter driver loaded successfully");
@@ -101,7 +101,7 @@ namespace PacketTranslator
                 Tracing.Default.LogMessage("PacketTranslator::SystemInit:Retrieving adapter list");
 
                 var adapters = new TCP_AdapterList();
-                Ndisapi.GetTcpipBoundAdaptersInfo(m_hAdapter, ref adapters);
+                Ndisapi.GetTcpipBoundAdaptersInfo(driver, ref adapters);
                 
                 Tracing.Default.LogObject(Gurock.SmartInspect.Level.Message,
                     "PacketTranslator::SystemInit:Adapter list retrieved successfully", adapters);
@@ -134,8 +134,8 @@ namespace PacketTranslator
                     }
                     interfaces.Close();
                 }
-                Ndisapi.CloseFilterDriver(m_hAdapter);
-                m_hAdapter = IntPtr.Zero;
+                Ndisapi.CloseFilterDriver(driver);
+                driver = IntPtr.Zero;
 
                 Tracing.Default.LogDebug("PacketTranslator::SystemInit:Reading filters and actions from registry");
 
@@ -160,8 +160,8 @@ namespace PacketTranslator
             finally
             {
                 // The driver is closed above once the adapters are listed, or here after a failure.
-                if (m_hAdapter != IntPtr.Zero)
-                    Ndisapi.CloseFilterDriver(m_hAdapter);
+                if (driver != IntPtr.Zero)
+                    Ndisapi.CloseFilterDriver(driver);
 
                 Tracing.Default.LeaveThread(Gurock.SmartInspect.Level.Message,
                     "PacketTranslator::SystemInit");
