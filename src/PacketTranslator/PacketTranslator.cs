@@ -145,7 +145,7 @@ namespace PacketTranslator
                 {
                     // The initial load passes true for both flags; the periodic reload passes
                     // false for both.
-                    var translator = new Translator(homeKey, DefaultInterface, true, true);
+                    new Translator(homeKey, DefaultInterface, true, true);
                     homeKey.Close();
 
                     // A background thread, so it does not keep the process alive.
@@ -190,11 +190,7 @@ namespace PacketTranslator
                         // appears. The key is closed even when the pass fails.
                         using (RegistryKey homeKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\valdaNo\Packet Translator", true))
                         if (homeKey != null)
-                        {
-                            var translator = new Translator(homeKey, DefaultInterface, false, false);
-                            homeKey.Close();
-                            homeKey.Dispose();
-                        }
+                            new Translator(homeKey, DefaultInterface, false, false);
                     }
                     catch (Exception e)
                     {
