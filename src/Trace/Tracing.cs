@@ -77,7 +77,7 @@ namespace Trace
                     {
                         // Defaults to Traces under the startup folder; if the folder still does
                         // not exist after CreateDirectory, that default is used instead.
-                        TracingPath = (tracingKey.GetValue("LogPath", Path.Combine(Application.StartupPath, "Traces"))).ToString();
+                        TracingPath = tracingKey.GetValue("LogPath", Path.Combine(Application.StartupPath, "Traces")).ToString();
 
                         Directory.CreateDirectory(TracingPath);
 
@@ -162,8 +162,6 @@ namespace Trace
         {
             Level SessionLevel;
             
-            var CurrentSessionLevel = Session.Level;
-            var SmartInspectProtocol = Inspector.Connections;
             // With append=false, the log file is started fresh rather than appended to.
             var SmartInspectProtocolFile =
                 string.Format(@"file(filename=""{0}"", maxsize=20480, append=false)", Path.Combine(TracingPath, LogFile));
@@ -196,7 +194,7 @@ namespace Trace
                     break;
             }
 
-            if (CurrentSessionLevel != SessionLevel)
+            if (Session.Level != SessionLevel)
                 Session.Level = SessionLevel;
                
             // With both options on, the result is "pipe(...),file(...)"; with neither, it is an
@@ -211,7 +209,7 @@ namespace Trace
 
             string NewProtocol = string.Join(",", SmartInspectProtocols.ToArray());
 
-            if (SmartInspectProtocol != NewProtocol)
+            if (Inspector.Connections != NewProtocol)
                 Inspector.Connections = NewProtocol;
 
             // Level 0 or no connection disables the inspector. Unknown levels map to Message and
