@@ -10,7 +10,7 @@ namespace PacketTranslator
     public class Filter
     {
         public string Name = string.Empty;
-        public ProtocolType ProtocolType = global::PacketTranslator.ProtocolType.Tcp;
+        public ProtocolType ProtocolType = ProtocolType.Tcp;
         public int SourcePortRangeStart;
         public int SourcePortRangeEnd;
         public string SourceAddress = string.Empty;
