@@ -2,8 +2,6 @@ using System;
 using System.Diagnostics;
 namespace Trace
 {
-    using System.Diagnostics;
-
     /// <summary>
     /// Pairs DateTime.Now, taken at a base point, with a Stopwatch to give time values finer than
     /// the system clock.
