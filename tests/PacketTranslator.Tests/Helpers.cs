@@ -49,11 +49,11 @@ namespace PacketTranslator.Tests
         }
 
         /// <summary>
-        /// An Ethernet frame from 10.0.0.1 to 10.0.0.2, the port on both ends, carrying the payload over UDP (17) or TCP (6).
+        /// An Ethernet frame from 10.0.0.1 to 10.0.0.2, the port on both ends, carrying the payload over UDP or TCP.
         /// </summary>
-        public static INTERMEDIATE_BUFFER Frame(string payload, int port = 5060, int protocol = 17, bool vlan = false)
+        public static INTERMEDIATE_BUFFER Frame(string payload, int port = 5060, ProtocolType protocol = ProtocolType.Udp, bool vlan = false)
         {
-            int ip = vlan ? 18 : 14, transport = ip + 20, header = protocol == 17 ? 8 : 20;
+            int ip = vlan ? 18 : 14, transport = ip + 20, header = protocol == ProtocolType.Udp ? 8 : 20;
             var packet = new INTERMEDIATE_BUFFER { m_Length = (uint)(transport + header + payload.Length) };
             byte[] f = packet.m_IBuffer;
             if (vlan)

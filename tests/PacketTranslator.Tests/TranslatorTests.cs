@@ -88,29 +88,29 @@ namespace PacketTranslator.Tests
             Assert.True(changed(Helpers.Frame(Invite), 42));
             Assert.True(changed(Helpers.Frame(Invite, vlan: true), 46));
             Assert.False(changed(Helpers.Frame(Invite, 5061), 42));
-            Assert.False(changed(Helpers.Frame(Invite, protocol: 6), 54));
+            Assert.False(changed(Helpers.Frame(Invite, protocol: ProtocolType.Tcp), 54));
             Helpers.Set(Helpers.Key(@"Filter\Filters\sip"), "SourceAddress", "10.0.0.9");
             translator = new Translator(Helpers.Key("Filter"), "lo", false, false);
             Assert.False(changed(Helpers.Frame(Invite), 42));
         }
 
         [Theory]
-        [InlineData("Udp", 17)]
-        [InlineData("Tcp", 6)]
-        public void ARewrittenPacketHasItsLengthsAndChecksumsRight(string protocol, int number)
+        [InlineData(ProtocolType.Udp)]
+        [InlineData(ProtocolType.Tcp)]
+        public void ARewrittenPacketHasItsLengthsAndChecksumsRight(ProtocolType protocol)
         {
-            INTERMEDIATE_BUFFER packet = Helpers.Frame(Invite, protocol: number);
-            var translator = new Translator(Helpers.Home("Sum" + protocol, protocol, "SearchExpression", new[] { "bob" }, "Replace", "robert"), "lo", false, false);
+            INTERMEDIATE_BUFFER packet = Helpers.Frame(Invite, protocol: protocol);
+            var translator = new Translator(Helpers.Home("Sum" + protocol, protocol.ToString(), "SearchExpression", new[] { "bob" }, "Replace", "robert"), "lo", false, false);
 
             translator.Translate(packet);
 
             byte[] f = packet.m_IBuffer;
             int length = (int)packet.m_Length - 34;
-            Assert.Equal(Invite.Length + 3, length - (number == 17 ? 8 : 20));
+            Assert.Equal(Invite.Length + 3, length - (protocol == ProtocolType.Udp ? 8 : 20));
             Assert.Equal(length + 20, f[16] << 8 | f[17]);
             Assert.Equal(0xFFFF, Helpers.Sum(f, 14, 20));
-            Assert.Equal(0xFFFF, Helpers.Sum(f, 34, length, Helpers.Sum(f, 26, 8) + number + length));
-            if (number == 17)
+            Assert.Equal(0xFFFF, Helpers.Sum(f, 34, length, Helpers.Sum(f, 26, 8) + (int)protocol + length));
+            if (protocol == ProtocolType.Udp)
                 Assert.Equal(length, f[38] << 8 | f[39]);
         }
 
